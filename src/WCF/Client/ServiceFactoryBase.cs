@@ -397,7 +397,7 @@ namespace EVMETOR.Common.WCF.Client
                 MaxReceivedMessageSize = int.MaxValue,  // 通道上所接受的消息的大小, 即维护完整的消息可能为单个缓冲区分配最大内存量                                                                                           
 
                 MaxBufferPoolSize = int.MaxValue,
-                ReaderQuotas = XmlDictionaryReaderQuotas.Max, //表示tcp通道能传输的二进制数据最大大小
+                ReaderQuotas = new XmlDictionaryReaderQuotas(), //表示tcp通道能传输的二进制数据最大大小
                 HostNameComparisonMode = HostNameComparisonMode.StrongWildcard,
                 MaxBufferSize = int.MaxValue,
                 TransferMode = TransferMode.Buffered
