@@ -98,8 +98,8 @@ namespace EVMETOR.Common
 
                 try
                 {
-                    var action = _messageCollection.Take();
-                    if (action != null)
+                    T action;
+                    if (_messageCollection.TryTake(out action, Timeout.Infinite) && action != null)
                     {
                         _processAction.Invoke(action);
                     }

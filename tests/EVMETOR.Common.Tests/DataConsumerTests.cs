@@ -12,34 +12,40 @@ namespace EVMETOR.Common.Tests
 
         [Fact]
         public void ProcessesEachItemOnceAndDrainsTheQueueOnStop() =>
-            AssertProcessesEachItemOnceAndDrainsOnStop((action, completed) =>
+            AssertProcessesEachItemOnceAndDrainsOnStop((action, completed, failed) =>
             {
                 var consumer = new DataConsumer<object>(3, action);
                 consumer.ConsumeCompleteEvent += () => completed();
+                consumer.TaskOnExceptionEvent += (index, ex) => failed(ex);
                 consumer.Start();
                 return (consumer.Produce, consumer.Stop);
             });
 
         [Fact]
         public void ServerCopyProcessesEachItemOnceAndDrainsTheQueueOnStop() =>
-            AssertProcessesEachItemOnceAndDrainsOnStop((action, completed) =>
+            AssertProcessesEachItemOnceAndDrainsOnStop((action, completed, failed) =>
             {
                 var consumer = new WCF.Server.DataConsumer<object>(3, action);
                 consumer.ConsumeCompleteEvent += () => completed();
+                consumer.TaskOnExceptionEvent += (index, ex) => failed(ex);
                 consumer.Start();
                 return (consumer.Produce, consumer.Stop);
             });
 
-        /// <summary>Runs three started workers, given as their Produce and Stop, through one job.</summary>
+        /// <summary>
+        /// Runs three started workers, given as their Produce and Stop, through one job; then stops
+        /// three idle ones. No stop is reported as a failure.
+        /// </summary>
         private static void AssertProcessesEachItemOnceAndDrainsOnStop(
-            Func<Action<object>, Action, (Action<object> Produce, Action Stop)> start)
+            Func<Action<object>, Action, Action<Exception>, (Action<object> Produce, Action Stop)> start)
         {
+            var failures = new ConcurrentQueue<Exception>();
             var processed = new ConcurrentBag<int>();
             var gate = new ManualResetEventSlim();
             var completed = new ManualResetEventSlim();
             var completeCount = 0;
             var consumer = start(item => { gate.Wait(Wait); processed.Add((int)item); },
-                () => { Interlocked.Increment(ref completeCount); completed.Set(); });
+                () => { Interlocked.Increment(ref completeCount); completed.Set(); }, failures.Enqueue);
             for (var i = 0; i < 50; i++) consumer.Produce(i);
 
             consumer.Stop();
@@ -50,6 +56,13 @@ namespace EVMETOR.Common.Tests
             Assert.Equal(Enumerable.Range(0, 50), processed.OrderBy(i => i));
             Thread.Sleep(100);
             Assert.Equal(1, completeCount);
+
+            var idleCompleted = new ManualResetEventSlim();
+            var idle = start(item => { }, idleCompleted.Set, failures.Enqueue);
+            Thread.Sleep(100);
+            idle.Stop();
+            Assert.True(idleCompleted.Wait(Wait));
+            Assert.Empty(failures);
         }
 
         [Fact]
@@ -74,7 +87,7 @@ namespace EVMETOR.Common.Tests
 
             Assert.True(completed.Wait(Wait));
             Assert.Equal(new[] { "a", "b" }, processed);
-            Assert.Single(failures.OfType<ArgumentException>());
+            Assert.IsType<ArgumentException>(Assert.Single(failures));
             Assert.ThrowsAny<Exception>(() => consumer.Produce("c"));
         }
     }

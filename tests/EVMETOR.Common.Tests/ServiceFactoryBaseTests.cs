@@ -116,13 +116,26 @@ namespace EVMETOR.Common.Tests
 
             _client.CallAt<IEchoByAddress>(EchoHost.EchoAddress, c => result = c.Echo("c"));
             Assert.Equal("echo c", result);
+
+            // The same contract at an address where nothing listens does not reach the first endpoint.
+            Assert.ThrowsAny<Exception>(() => _client.CallAt<IEcho>("net.tcp://127.0.0.1:47316/", c => result = c.Echo("d")));
+            Assert.Equal("echo c", result);
         }
 
         [Fact]
-        public void ServiceFaultIsRethrownAndTheChannelAborted()
+        public void FailedCallIsRethrownAndTheChannelAborted()
         {
             IEchoFaulting channel = null;
             Assert.Throws<FaultException>(() => _client.Call<IEchoFaulting>(c => { channel = c; c.Echo("fail"); }));
+            Assert.Equal(CommunicationState.Closed, ((ICommunicationObject)channel).State);
+
+            channel = null;
+            Assert.Throws<InvalidOperationException>(() => _client.CallAt<IEchoFaulting>(EchoHost.EchoAddress, c =>
+            {
+                channel = c;
+                c.Echo("a");
+                throw new InvalidOperationException();
+            }));
             Assert.Equal(CommunicationState.Closed, ((ICommunicationObject)channel).State);
         }
 
@@ -140,7 +153,15 @@ namespace EVMETOR.Common.Tests
             byConfig.Say("config");
             Assert.True(callback.Received.TryTake(out said, Wait));
             Assert.Equal("said config", said);
+
+            // A second channel of the same contract calls back its own InstanceContext's object.
+            var other = new ChatCallback();
+            var otherByConfig = _client.Duplex<IChatByConfig>("duplex", new InstanceContext(other));
+            otherByConfig.Say("other");
+            Assert.True(other.Received.TryTake(out said, Wait));
+            Assert.Equal("said other", said);
             ((ICommunicationObject)byConfig).Abort();
+            ((ICommunicationObject)otherByConfig).Abort();
         }
     }
 }

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net.Security;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -15,7 +15,7 @@ namespace EVMETOR.Common.WCF.Client
         private const string DefaultEnpointConfigName = "*";
 
         // channel缓存
-        protected static Dictionary<string, ChannelFactory> ChannelFactories = new Dictionary<string, ChannelFactory>();
+        protected static ConcurrentDictionary<string, ChannelFactory> ChannelFactories = new ConcurrentDictionary<string, ChannelFactory>();
         #region static Enb  dpointAddress
         /// <summary>
         /// 获取客户端节点信息
@@ -98,14 +98,11 @@ namespace EVMETOR.Common.WCF.Client
                     (channel as ICommunicationObject).Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                if (ex is TimeoutException || ex is CommunicationException)
+                if (channel is ICommunicationObject)
                 {
-                    if (channel is ICommunicationObject)
-                    {
-                        (channel as ICommunicationObject).Abort();
-                    }
+                    (channel as ICommunicationObject).Abort();
                 }
                 throw;
             }
@@ -136,7 +133,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel CreateChannel<TChannel>(EndpointAddress endpointAddress, InstanceContext instanceContext)
         {
-            return GetChannelFactory<TChannel>(DefaultEnpointConfigName, endpointAddress, instanceContext).CreateChannel();
+            return CreateChannel(GetChannelFactory<TChannel>(DefaultEnpointConfigName, endpointAddress, instanceContext), instanceContext);
         }
 
         /// <summary>
@@ -156,7 +153,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel CreateChannel<TChannel>(InstanceContext instanceContext)
         {
-            return GetChannelFactory<TChannel>(instanceContext).CreateChannel();
+            return CreateChannel(GetChannelFactory<TChannel>(instanceContext), instanceContext);
         }
 
         /// <summary>
@@ -179,7 +176,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel CreateChannel<TChannel>(string endpointConfigName, InstanceContext instanceContext)
         {
-            return GetChannelFactory<TChannel>(endpointConfigName, instanceContext).CreateChannel();
+            return CreateChannel(GetChannelFactory<TChannel>(endpointConfigName, instanceContext), instanceContext);
         }
 
         /// <summary>
@@ -204,9 +201,21 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel CreateChannel<TChannel>(string endpointConfigName, string endpointAddress, InstanceContext instanceContext)
         {
-            return GetChannelFactory<TChannel>(endpointConfigName, endpointAddress, instanceContext).CreateChannel();
+            return CreateChannel(GetChannelFactory<TChannel>(endpointConfigName, endpointAddress, instanceContext), instanceContext);
         }
 
+        /// <summary>
+        /// 用调用者的回调实例创建Channel（缓存的双工ChannelFactory可能由另一个回调实例创建）
+        /// </summary>
+        /// <typeparam name="TChannel"></typeparam>
+        /// <param name="channelFactory"></param>
+        /// <param name="instanceContext"></param>
+        /// <returns></returns>
+        private static TChannel CreateChannel<TChannel>(ChannelFactory<TChannel> channelFactory, InstanceContext instanceContext)
+        {
+            var duplexChannelFactory = channelFactory as DuplexChannelFactory<TChannel>;
+            return duplexChannelFactory != null && instanceContext != null ? duplexChannelFactory.CreateChannel(instanceContext) : channelFactory.CreateChannel();
+        }
 
         #endregion 客户端创建Channel的方法组
 
@@ -292,8 +301,8 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected ChannelFactory<TChannel> GetChannelFactory<TChannel>(string endpointConfigName, EndpointAddress endpointAddress, InstanceContext instanceContext)
         {
-            // 通道类型Full名称
-            var channelName = typeof(TChannel).FullName;
+            // 缓存键：通道类型Full名称、endpoint配置名与地址
+            var channelName = typeof(TChannel).FullName + "|" + endpointConfigName + "|" + endpointAddress;
             if (ChannelFactories.ContainsKey(channelName))
             {
                 return ChannelFactories[channelName] as ChannelFactory<TChannel>;
@@ -340,13 +349,13 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel GetTCPFactory<TChannel>(string endpointConfigName, EndpointAddress endpointAddress, InstanceContext instanceContext)
         {
-            // 通道类型Full名称
-            var channelName = typeof(TChannel).FullName;
+            // 缓存键：通道类型Full名称、endpoint配置名与地址
+            var channelName = typeof(TChannel).FullName + "|" + endpointConfigName + "|" + endpointAddress;
             // 直接从缓存提取
             if (ChannelFactories.ContainsKey(channelName))
             {
                 var cacheChannel = ChannelFactories[channelName] as ChannelFactory<TChannel>;
-                return cacheChannel.CreateChannel();
+                return CreateChannel(cacheChannel, instanceContext);
             }
 
             lock (ChannelFactories)
@@ -354,7 +363,7 @@ namespace EVMETOR.Common.WCF.Client
                 // 直接从缓存提取
                 if (ChannelFactories.ContainsKey(channelName))
                 {
-                    return (ChannelFactories[channelName] as ChannelFactory<TChannel>).CreateChannel();
+                    return CreateChannel(ChannelFactories[channelName] as ChannelFactory<TChannel>, instanceContext);
                 }
 
                 if (string.IsNullOrWhiteSpace(endpointConfigName))
@@ -375,7 +384,7 @@ namespace EVMETOR.Common.WCF.Client
                 temp.Open();
                 ChannelFactories[channelName] = temp;
 
-                return temp.CreateChannel();
+                return CreateChannel(temp, instanceContext);
             }
         }
 

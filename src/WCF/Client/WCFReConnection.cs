@@ -27,7 +27,7 @@ namespace EVMETOR.Common.WCF.Client
 
         private bool _isOnline;
 
-        private bool _canReconnection = true; 
+        private volatile bool _canReconnection = true; 
 
         private T _clientProxy;
 
@@ -169,6 +169,8 @@ namespace EVMETOR.Common.WCF.Client
                     }
                     Thread.Sleep(TimeSpan.FromSeconds(interval));
                 }
+                // Dispose可能发生在重连过程中，关闭循环最后创建的代理
+                CloseProxy(_clientProxy);
 
             }, TaskCreationOptions.LongRunning);
 

@@ -60,12 +60,12 @@ namespace EVMETOR.Common.WCF.Server
             {
                 try
                 {
-                    // Throws InvalidOperationException if adding completes while waiting; the
-                    // general catch reports it and the loop condition then ends the worker.
-                    T message = _messageCollection.Take();
+                    T message;
+                    // TryTake returns false, rather than throwing, if adding completes while it
+                    // waits; the loop condition then ends the worker.
                     // Null items are skipped, so null can be queued to wake a worker without
                     // processing anything.
-                    if (message != null)   
+                    if (_messageCollection.TryTake(out message, Timeout.Infinite) && message != null)   
                         _processAction(message);
                 }
                 catch (OperationCanceledException) { }
