@@ -12,11 +12,11 @@ namespace EVMETOR.Common.WCF.Client
     public abstract class ServiceFactoryBase
     {
         // 默认endpoint配置
-        private const string DefaultEnpointConfigName = "*";
+        private const string DefaultEndpointConfigName = "*";
 
         // channel缓存
         protected static ConcurrentDictionary<string, ChannelFactory> ChannelFactories = new ConcurrentDictionary<string, ChannelFactory>();
-        #region static Enb  dpointAddress
+        #region static Endpoint Address
         /// <summary>
         /// 获取客户端节点信息
         /// </summary>
@@ -121,7 +121,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel CreateChannel<TChannel>(EndpointAddress endpointAddress)
         {
-            return GetChannelFactory<TChannel>(DefaultEnpointConfigName, endpointAddress, null).CreateChannel();
+            return GetChannelFactory<TChannel>(DefaultEndpointConfigName, endpointAddress, null).CreateChannel();
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected TChannel CreateChannel<TChannel>(EndpointAddress endpointAddress, InstanceContext instanceContext)
         {
-            return CreateChannel(GetChannelFactory<TChannel>(DefaultEnpointConfigName, endpointAddress, instanceContext), instanceContext);
+            return CreateChannel(GetChannelFactory<TChannel>(DefaultEndpointConfigName, endpointAddress, instanceContext), instanceContext);
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected ChannelFactory<TChannel> GetChannelFactory<TChannel>()
         {
-            return GetChannelFactory<TChannel>(DefaultEnpointConfigName);
+            return GetChannelFactory<TChannel>(DefaultEndpointConfigName);
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace EVMETOR.Common.WCF.Client
         /// <returns></returns>
         protected ChannelFactory<TChannel> GetChannelFactory<TChannel>(InstanceContext instanceContext)
         {
-            return GetChannelFactory<TChannel>(DefaultEnpointConfigName, instanceContext);
+            return GetChannelFactory<TChannel>(DefaultEndpointConfigName, instanceContext);
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace EVMETOR.Common.WCF.Client
 
                 if (string.IsNullOrWhiteSpace(endpointConfigName))
                 {
-                    endpointConfigName = DefaultEnpointConfigName; //使用默认吧
+                    endpointConfigName = DefaultEndpointConfigName; //使用默认吧
                 }
 
                 ChannelFactory<TChannel> temp;
@@ -368,7 +368,7 @@ namespace EVMETOR.Common.WCF.Client
 
                 if (string.IsNullOrWhiteSpace(endpointConfigName))
                 {
-                    endpointConfigName = DefaultEnpointConfigName; //使用默认吧
+                    endpointConfigName = DefaultEndpointConfigName; //使用默认吧
                 }
 
                 ChannelFactory<TChannel> temp;
