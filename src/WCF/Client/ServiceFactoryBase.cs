@@ -354,8 +354,7 @@ namespace EVMETOR.Common.WCF.Client
             // 直接从缓存提取
             if (ChannelFactories.ContainsKey(channelName))
             {
-                var cacheChannel = ChannelFactories[channelName] as ChannelFactory<TChannel>;
-                return CreateChannel(cacheChannel, instanceContext);
+                return CreateChannel(ChannelFactories[channelName] as ChannelFactory<TChannel>, instanceContext);
             }
 
             lock (ChannelFactories)
@@ -421,8 +420,7 @@ namespace EVMETOR.Common.WCF.Client
             tcpBinding.Security.Transport.ProtectionLevel = ProtectionLevel.None;
             tcpBinding.Security.Message.AlgorithmSuite = SecurityAlgorithmSuite.Default;
 
-            DuplexChannelFactory<TChannel> tcpchannelFactory = new DuplexChannelFactory<TChannel>(instanceContext, tcpBinding, endpointAddress);
-            return tcpchannelFactory;
+            return new DuplexChannelFactory<TChannel>(instanceContext, tcpBinding, endpointAddress);
         }
         #endregion
     }
