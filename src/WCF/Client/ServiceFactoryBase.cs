@@ -302,17 +302,17 @@ namespace EVMETOR.Common.WCF.Client
         protected ChannelFactory<TChannel> GetChannelFactory<TChannel>(string endpointConfigName, EndpointAddress endpointAddress, InstanceContext instanceContext)
         {
             // 缓存键：通道类型Full名称、endpoint配置名与地址
-            var channelName = typeof(TChannel).FullName + "|" + endpointConfigName + "|" + endpointAddress;
-            if (ChannelFactories.ContainsKey(channelName))
+            var cacheKey = typeof(TChannel).FullName + "|" + endpointConfigName + "|" + endpointAddress;
+            if (ChannelFactories.ContainsKey(cacheKey))
             {
-                return ChannelFactories[channelName] as ChannelFactory<TChannel>;
+                return ChannelFactories[cacheKey] as ChannelFactory<TChannel>;
             }
 
             lock (ChannelFactories)
             {
-                if (ChannelFactories.ContainsKey(channelName))
+                if (ChannelFactories.ContainsKey(cacheKey))
                 {
-                    return ChannelFactories[channelName] as ChannelFactory<TChannel>;
+                    return ChannelFactories[cacheKey] as ChannelFactory<TChannel>;
                 }
 
                 if (string.IsNullOrWhiteSpace(endpointConfigName))
@@ -320,20 +320,20 @@ namespace EVMETOR.Common.WCF.Client
                     endpointConfigName = DefaultEndpointConfigName; //使用默认吧
                 }
 
-                ChannelFactory<TChannel> temp;
+                ChannelFactory<TChannel> channelFactory;
 
                 if (instanceContext != null)
                 {
-                    temp = new DuplexChannelFactory<TChannel>(instanceContext, endpointConfigName, endpointAddress);
+                    channelFactory = new DuplexChannelFactory<TChannel>(instanceContext, endpointConfigName, endpointAddress);
                 }
                 else
                 {
-                    temp = new ChannelFactory<TChannel>(endpointConfigName, endpointAddress);
+                    channelFactory = new ChannelFactory<TChannel>(endpointConfigName, endpointAddress);
                 }
-                temp.Open();
-                ChannelFactories[channelName] = temp;
+                channelFactory.Open();
+                ChannelFactories[cacheKey] = channelFactory;
 
-                return temp;
+                return channelFactory;
             }
         }
 
@@ -350,19 +350,19 @@ namespace EVMETOR.Common.WCF.Client
         protected TChannel GetTCPFactory<TChannel>(string endpointConfigName, EndpointAddress endpointAddress, InstanceContext instanceContext)
         {
             // 缓存键：通道类型Full名称、endpoint配置名与地址
-            var channelName = typeof(TChannel).FullName + "|" + endpointConfigName + "|" + endpointAddress;
+            var cacheKey = typeof(TChannel).FullName + "|" + endpointConfigName + "|" + endpointAddress;
             // 直接从缓存提取
-            if (ChannelFactories.ContainsKey(channelName))
+            if (ChannelFactories.ContainsKey(cacheKey))
             {
-                return CreateChannel(ChannelFactories[channelName] as ChannelFactory<TChannel>, instanceContext);
+                return CreateChannel(ChannelFactories[cacheKey] as ChannelFactory<TChannel>, instanceContext);
             }
 
             lock (ChannelFactories)
             {
                 // 直接从缓存提取
-                if (ChannelFactories.ContainsKey(channelName))
+                if (ChannelFactories.ContainsKey(cacheKey))
                 {
-                    return CreateChannel(ChannelFactories[channelName] as ChannelFactory<TChannel>, instanceContext);
+                    return CreateChannel(ChannelFactories[cacheKey] as ChannelFactory<TChannel>, instanceContext);
                 }
 
                 if (string.IsNullOrWhiteSpace(endpointConfigName))
@@ -370,20 +370,20 @@ namespace EVMETOR.Common.WCF.Client
                     endpointConfigName = DefaultEndpointConfigName; //使用默认吧
                 }
 
-                ChannelFactory<TChannel> temp;
+                ChannelFactory<TChannel> channelFactory;
 
                 if (instanceContext != null)
                 {
-                    temp = CreateTCPChannel<TChannel>(instanceContext, endpointAddress);
+                    channelFactory = CreateTCPChannel<TChannel>(instanceContext, endpointAddress);
                 }
                 else
                 {
-                    temp = new ChannelFactory<TChannel>(endpointConfigName, endpointAddress);
+                    channelFactory = new ChannelFactory<TChannel>(endpointConfigName, endpointAddress);
                 }
-                temp.Open();
-                ChannelFactories[channelName] = temp;
+                channelFactory.Open();
+                ChannelFactories[cacheKey] = channelFactory;
 
-                return CreateChannel(temp, instanceContext);
+                return CreateChannel(channelFactory, instanceContext);
             }
         }
 
