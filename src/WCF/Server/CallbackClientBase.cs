@@ -58,7 +58,7 @@ namespace EVMETOR.Common.WCF.Server
             try
             {
                 CallbackContract = currentOc.GetCallbackChannel<T>();
-                _ipAddress = GetClientIpAndPort(currentOc);
+                _ipAddress = GetClientIp(currentOc);
                 _sessionId = currentOc.SessionId;
                 CallbackChannel = (IChannel)CallbackContract;
                 CallbackChannel.Closed += callbackChannel_Closed;
@@ -110,7 +110,7 @@ namespace EVMETOR.Common.WCF.Server
         /// </summary>
         /// <param name="context"></param>
         /// <returns></returns>
-        private string GetClientIpAndPort(OperationContext context)
+        private string GetClientIp(OperationContext context)
         {
             var messageProperties = context.IncomingMessageProperties;
             var endpointProperty = messageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
