@@ -151,7 +151,7 @@ namespace EVMETOR.Common.WCF.Client
                         }
 
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         try
                         {
